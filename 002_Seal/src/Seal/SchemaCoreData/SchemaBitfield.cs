@@ -1,0 +1,153 @@
+using System;
+using System.Text;
+using System.Xml;
+using System.Collections.Generic;
+
+using Seal.Logger;
+
+namespace Seal.Schema
+{
+	/// <summary>
+	/// Describes a device option provided in a bit-mask field for a given class type.
+	/// </summary>
+	public class SchemaBitfield
+	{
+		private SchemaModel _model;
+        private SchemaClass _class;
+
+        private List<SchemaU32Symbol> _items;
+		
+		/// Name of the bitfield.
+		private string 	_name;			// Variable name
+		private string 	_label;		    // Message string
+		private string 	_description;	// Description text
+
+		public string	Name	{ get { return _name; } }		//  Variable name
+		public string	Label 	{ get { return _label; } }		//  A string identifying the bitfield
+		public string	Description { get { return _description; } }		//  A short description of the bitfield.
+
+        public SchemaClass ClassReference { get { return _class; } }
+
+        public List<SchemaU32Symbol> Items { get { return _items; } }
+
+        public SchemaBitfield(SchemaModel model, SchemaClass cls, XmlNode xnode)
+        {
+            _model = model;
+            _class = cls;
+            _items = new List<SchemaU32Symbol>();
+
+            if (xnode != null)
+            {
+                bool xmlerror = false;
+                XmlElement xe = xnode as XmlElement;
+                XmlAttribute xa;
+
+                xa = xe.Attributes["Name"];
+                if (xa != null && xa.Value != null) _name = xa.Value;
+                else xmlerror = true;
+
+                xa = xe.Attributes["Label"];
+                if (xa != null && xa.Value != null) _label = xa.Value;
+                else xmlerror = true;
+
+                xa = xe.Attributes["Description"];
+                if (xa != null) _description = xa.Value;
+
+                if (xmlerror)
+                {
+                    LogHelper.Message.AddDebug(String.Format("RtuModel: XML TAG {0}", xnode.OuterXml));
+                    return;
+                }
+
+                XmlNodeList items = xe.GetElementsByTagName("ITEM");
+                if (items != null)
+                {
+                    foreach (XmlNode node in items)
+                    {
+                        SchemaU32Symbol o = new SchemaU32Symbol(node);
+                        if (o.Key != null && o.Name != null)
+                        {
+                            _items.Add(o);
+                            _model.AddSymbol(o.Name, o.Value);
+                        }
+                        else
+                        {
+                            o.Remove();
+                        }
+                    }
+                }
+
+                
+            }
+
+        }
+        
+       
+
+        public override string ToString()
+        {
+            return _label;
+        }
+
+        public void AppendNameToStringBuilder(StringBuilder sb)
+        {
+            if (_name != null)
+            {
+                if (sb.Length > 0) sb.Append(".");
+                sb.Append(_name);
+            }
+        }
+
+        public uint GetFlagValue(string key)
+        {
+            if (_items != null && key != null)
+            {
+                foreach (var item in _items)
+                {
+                    if (item.Key == key) return item.Value;
+                }
+            }
+            return 0;
+        }
+
+        public uint SetFlag(string key, uint value)
+        {
+            if (_items != null && key != null)
+            {
+                foreach (var item in _items)
+                {
+                    if (item.Key == key) value = value | item.Value;
+                }
+            }
+            return value;
+        }
+
+        public uint ClearFlag(string key, uint value)
+        {
+            if (_items != null && key != null)
+            {
+                foreach (var item in _items)
+                {
+                    if (item.Key == key) value = value & (~item.Value);
+                }
+            }
+            return value;
+        }
+
+        public void Remove()
+        {
+            if (_items != null)
+            {
+                foreach (var item in _items) item.Remove();
+                _items.Clear();
+                _items = null;
+            }
+            _model = null;
+            _class = null;
+            _name = null;
+            _label = null;
+            _description = null;
+        }
+
+	}
+}

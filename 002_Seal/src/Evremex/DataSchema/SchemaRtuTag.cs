@@ -679,7 +679,7 @@ namespace Seal.Schema
                         break;
                     case RtuTagValueType.U16:
                     case RtuTagValueType.S16:
-                    case RtuTagValueType.Undef:
+                    case RtuTagValueType.UNDEF:
                         _valueOffset = offset;
                         _valueBytes = 2;
                         _values = bytes / 2;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 
 using Seal.Schema;
-using Seal.Components;
 
 namespace Seal.Target
 {
@@ -75,7 +74,7 @@ namespace Seal.Target
                 if (this._tagFwOption != null)
                 {
                     this._connection.QueueReadRequest(this._tagFwOption.GetRequest());
-                    if (!this._tagFwOption.TryGetValueU32(ref this._flagsFwOption))
+                    if (!this._tagFwOption.TryGetValueU32(out this._flagsFwOption))
                     {
                         result = false;
                     }
@@ -91,7 +90,7 @@ namespace Seal.Target
                 if (this._tagSimICCID != null)
                 {
                     this._connection.QueueReadRequest(this._tagSimICCID.GetRequest());
-                    if (!this._tagSimICCID.TryGetValueLString(ref this.SIM_ICCID))
+                    if (!this._tagSimICCID.TryGetValueLString(out this.SIM_ICCID))
                     {
                         result = false;
                     }
@@ -100,7 +99,7 @@ namespace Seal.Target
                 if (this._tagSimIMSI != null)
                 {
                     this._connection.QueueReadRequest(this._tagSimIMSI.GetRequest());
-                    if (!this._tagSimIMSI.TryGetValueLString(ref this.SIM_IMSI))
+                    if (!this._tagSimIMSI.TryGetValueLString(out this.SIM_IMSI))
                     {
                         result = false;
                     }
@@ -109,7 +108,7 @@ namespace Seal.Target
                 if (this._tagSimSPN != null)
                 {
                     this._connection.QueueReadRequest(this._tagSimSPN.GetRequest());
-                    if (!this._tagSimSPN.TryGetValueLString(ref this.SIM_SPN))
+                    if (!this._tagSimSPN.TryGetValueLString(out this.SIM_SPN))
                     {
                         result = false;
                     }
@@ -169,7 +168,7 @@ namespace Seal.Target
                 if (this._tagSimIMSI != null)
                 {
                     this._connection.QueueReadRequest(this._tagSimIMSI.GetRequest());
-                    if (!this._tagSimIMSI.TryGetValueLString(ref this.SIM_IMSI))
+                    if (!this._tagSimIMSI.TryGetValueLString(out this.SIM_IMSI))
                     {
                         result = false;
                     }

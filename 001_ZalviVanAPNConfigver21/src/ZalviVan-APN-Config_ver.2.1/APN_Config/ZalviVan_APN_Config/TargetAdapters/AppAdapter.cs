@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 
 using Seal.Schema;
-using Seal.Components;
 
 namespace Seal.Target
 {

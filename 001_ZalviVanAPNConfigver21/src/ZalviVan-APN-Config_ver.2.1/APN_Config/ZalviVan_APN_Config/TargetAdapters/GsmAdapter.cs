@@ -1,7 +1,6 @@
 using System;
 
 using Seal.Schema;
-using Seal.Components;
 
 namespace Seal.Target
 {
@@ -73,11 +72,11 @@ namespace Seal.Target
                 if (this._tagSimFlags != null && this._tagOptFlags != null)
                 {
                     this._connection.QueueReadRequest(this._tagSimFlags.GetRequest());
-                    if (!this._tagOptFlags.TryGetValueU32(ref this._flagsOpt))
+                    if (!this._tagOptFlags.TryGetValueU32(out this._flagsOpt))
                     {
                         result = false;
                     }
-                    if (!this._tagSimFlags.TryGetValueU32(ref this._flagsSim))
+                    if (!this._tagSimFlags.TryGetValueU32(out this._flagsSim))
                     {
                         result = false;
                     }
@@ -86,7 +85,7 @@ namespace Seal.Target
                 if (this._tagApnName != null)
                 {
                     this._connection.QueueReadRequest(this._tagApnName.GetRequest());
-                    if (!this._tagApnName.TryGetValueLString(ref this.ApnName))
+                    if (!this._tagApnName.TryGetValueLString(out this.ApnName))
                     {
                         result = false;
                     }
@@ -95,7 +94,7 @@ namespace Seal.Target
                 if (this._tagApnUsername != null)
                 {
                     this._connection.QueueReadRequest(this._tagApnUsername.GetRequest());
-                    if (!this._tagApnUsername.TryGetValueLString(ref this.ApnUserName))
+                    if (!this._tagApnUsername.TryGetValueLString(out this.ApnUserName))
                     {
                         result = false;
                     }
@@ -104,7 +103,7 @@ namespace Seal.Target
                 if (this._tagApnPassword != null)
                 {
                     this._connection.QueueReadRequest(this._tagApnPassword.GetRequest());
-                    if (!this._tagApnPassword.TryGetValueLString(ref this.ApnPassword))
+                    if (!this._tagApnPassword.TryGetValueLString(out this.ApnPassword))
                     {
                         result = false;
                     }

@@ -110,7 +110,17 @@ public class TargetDevice {
 			}
 
 			string filename = string.Format("target_{0}_{1}_{2}_{3}.xml", dataInfo.FW_CODE.ToString("D4"), dataInfo.FW_REVISION.ToString("D4"), dataInfo.FW_MODEL.ToString("D4"), dataInfo.FW_OPTION.ToString());
-			return initalizaSchema(filename);
+			if (!initalizaSchema(filename))
+				return false;
+
+			int cmp = this._schemaModel.CompareOptions(dataInfo);
+			this.ModelState = dataInfo.FW_OPTION == 0 ? DeviceModelState.SelectOption
+				: cmp == -5 || cmp == -4 ? DeviceModelState.IncompatibleMachine
+				: cmp == -3 ? DeviceModelState.IncompatibleModel
+				: cmp == -2 ? DeviceModelState.IncompatibleOption
+				: cmp == -6 ? DeviceModelState.Error
+				: DeviceModelState.Compatible;
+			return true;
 		}
 		return false;
 	}

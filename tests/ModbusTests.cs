@@ -1,0 +1,70 @@
+using System.IO.Ports;
+using Seal.Modbus;
+using Xunit;
+
+namespace Seal.Tests
+{
+    public class ModbusTests
+    {
+        [Fact]
+        public void MasterPortWritesReadsAndReadsFileRecords()
+        {
+            ModbusMasterPort port = new ModbusMasterPort();
+            Assert.True(port.Open(Device.Port, 115200, 8, Parity.None, StopBits.One));
+            try
+            {
+                int[] values = { 0x1234, 0xABCD };
+                Assert.True(port.RequestWriteMultipleRegisters(1, 1000, 2, ref values));
+                Assert.True(port.RequestWriteSingleRegister(1, 1002, 77));
+                Assert.True(port.RequestReadHoldingRegisters(1, 1000, 3));
+                Assert.Equal(new[] { 0x1234, 0xABCD, 77 }, port.ResponseGetData());
+
+                Assert.True(port.RequestReadInputRegisters(1, 0, 3));
+                Assert.Equal(new[] { 12450, 231, 1 }, port.ResponseGetData());
+
+                Assert.True(port.RequestReadFileRecord(1, 1, 1, 2));
+                Assert.Equal(new byte[] { 0x56, 0x78, 0x9A, 0xBC }, port.ResponseGetBytes());
+            }
+            finally { port.Close(); }
+        }
+
+        [Fact]
+        public void MasterPortRequestFailsOnExceptionReply()
+        {
+            ModbusMasterPort port = new ModbusMasterPort();
+            Assert.True(port.Open(Device.Port, 115200, 8, Parity.None, StopBits.One));
+            try
+            {
+                Assert.False(port.RequestReadFileRecord(1, 9, 0, 2));
+                Assert.False(port.RequestReadHoldingRegisters(1, 65535, 2));
+                Assert.True(port.RequestReadHoldingRegisters(1, 0, 1));
+            }
+            finally { port.Close(); }
+        }
+
+        [Fact]
+        public void TcpClientWritesReadsAndReadsFileRecords()
+        {
+            ModbusTcpIpClient client = new ModbusTcpIpClient();
+            Assert.True(client.Open("127.0.0.1", Device.TcpPort));
+            try
+            {
+                int[] values = { 0x4321, 0xDCBA };
+                Assert.True(client.RequestWriteMultipleRegisters(1, 42001, 2, ref values));
+                Assert.True(client.RequestWriteSingleRegister(1, 42003, 99));
+                Assert.True(client.RequestReadHoldingRegisters(1, 42001, 3));
+                Assert.Equal(new[] { 0x4321, 0xDCBA, 99 }, client.ResponseGetRegisters());
+
+                Assert.True(client.RequestReadInputRegisters(1, 10002, 2));
+                Assert.Equal(new[] { 231, 1 }, client.ResponseGetRegisters());
+
+                Assert.True(client.RequestReadFileRecord(1, 2, 0, 3));
+                Assert.Equal(new byte[] { 0, 1, 0, 2, 0, 3 }, client.ResponseGetBytes());
+
+                Assert.False(client.RequestReadHoldingRegisters(1, 40000, 1));
+            }
+            finally { client.Close(); }
+            Assert.False(client.IsOpen());
+        }
+    }
+}

@@ -529,14 +529,14 @@ namespace Seal.Schema
                     if (existingReq == null)
                     {
                         _request = new ModbusTagRequest(readOnly, String.Format("{0}:{1}", _name, modiconEntityNumber.ToString()), table, requestAddress, requestQuantity);
-                        setRequestValueOffset(0);
+                        setRequestValueOffset(0, requestQuantity);
 
                         _model.AddModbusRequest(table, requestAddress, _request);
                     }
                     else
                     {
                         _request = existingReq;
-                        setRequestValueOffset(existingReq.GetOffsetOfAddress(table, requestAddress));
+                        setRequestValueOffset(existingReq.GetOffsetOfAddress(table, requestAddress), requestQuantity);
                     }
                 }
             }
@@ -648,7 +648,7 @@ namespace Seal.Schema
             }
         }
 
-        void setRequestValueOffset(int offset)
+        void setRequestValueOffset(int offset, int quantity)
         {
             if (_request == null || (_valueType == RtuTagValueType.UNDEF || _valueType == RtuTagValueType.ERROR))
             {
@@ -658,7 +658,7 @@ namespace Seal.Schema
             }
             else
             {
-                int bytes = _request.RequestQuantity * 2;
+                int bytes = quantity * 2;
 
                 switch (_valueType)
                 {
@@ -1366,6 +1366,7 @@ namespace Seal.Schema
                 if (_valueType == RtuTagValueType.Lstring)
                 {
                     value = _request.GetRegLStringASCII();
+                    if (value == "<NULL>") value = null;
                     return true;
                 }
             }

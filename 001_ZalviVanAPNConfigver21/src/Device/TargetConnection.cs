@@ -46,6 +46,7 @@ namespace Seal.Target
 		Queue<IModbusQueueItem> _write_requests;
 		DateTime _syncRtc;
 		int _eraseMode;
+		TargetModbusConnectionBatchCompleteEventHandler _batchHandler;
 
 		string _firmwarePath = null;
 		long _firmwareSize = -1;
@@ -216,6 +217,11 @@ namespace Seal.Target
 		{
 			if (_isDeviceConnect && _lastPort != null && _bw.IsBusy == false)
 			{
+				foreach (ModbusTagRequest request in regs)
+					_read_requests.Enqueue(request);
+				_batchHandler = handler;
+				BatchCompleteEvent += handler;
+
 				_bw.WorkerReportsProgress = true;
 				_bw.WorkerSupportsCancellation = true;
 				_bw.DoWork += new DoWorkEventHandler(background_DoBatchRead);
@@ -878,6 +884,7 @@ namespace Seal.Target
 		private void background_BatchReadCompleted(object sender, RunWorkerCompletedEventArgs e)
 		{
 			OnBatchComplete(EventArgs.Empty);
+			BatchCompleteEvent -= _batchHandler;
 
 			_bw.DoWork -= new DoWorkEventHandler(background_DoBatchRead);
 			_bw.ProgressChanged -= new ProgressChangedEventHandler(background_BatchReadProgressChanged);

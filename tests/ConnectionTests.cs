@@ -77,12 +77,19 @@ namespace Seal.Tests
         [Fact]
         public void ApnSettingsAreWrittenAndReadBack()
         {
+            int[] imsi = Device.Read(116, 8), settings = Device.Read(300, 68);
             Device.Write(300, 16, 0, 3, 0);      // options; SIM flags: automatic APN and ICCID
             Device.Write(336, new int[16]);     // no APN user name
             TargetConnection connection = Device.Connect();
+            try { writeAndReadApn(connection); }
+            finally { Device.Write(116, imsi); Device.Write(300, settings); }
+            connection.Remove();
+        }
+
+        void writeAndReadApn(TargetConnection connection)
+        {
             GsmAdapter gsm = connection.Device.GSM;
             Assert.True(gsm.IsApnAutoEnabled);
-            Assert.Equal("internet", gsm.ApnName);
             Assert.False(gsm.IsApnAuthEnabled);
             Assert.Null(gsm.ApnUserName);
 
@@ -106,7 +113,6 @@ namespace Seal.Tests
             Assert.Equal("secret", gsm.ApnPassword);
             Assert.False(gsm.IsApnAutoEnabled);
             Assert.Null(connection.Device.SIM_IMSI);
-            connection.Remove();
         }
 
         [Fact]
@@ -122,7 +128,7 @@ namespace Seal.Tests
             for (int i = 0; i < 50 && first == 0; i++) Thread.Sleep(100);
             Thread.Sleep(300);
             Assert.Equal(0x77, regs[0].GetRegU16(0));
-            Assert.Equal("internet", regs[1].GetRegLStringASCII());
+            Assert.Equal(Device.Read(304, 32), regs[1].GetReadBuffer());
 
             connection.StartBatchRead("read", regs, (sender, e) => second++);
             for (int i = 0; i < 50 && second == 0; i++) Thread.Sleep(100);

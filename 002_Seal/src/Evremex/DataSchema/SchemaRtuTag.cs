@@ -677,6 +677,7 @@ namespace Seal.Schema
                         _valueBytes = 1;
                         _values = 1;
                         break;
+                    case RtuTagValueType.RegHex:
                     case RtuTagValueType.U16:
                     case RtuTagValueType.S16:
                     case RtuTagValueType.UNDEF:
@@ -1257,7 +1258,7 @@ namespace Seal.Schema
                         {
                             if (idx < _request.RequestQuantity)
                             {
-                                value = (int)_request.GetRegU16(idx);
+                                value = _valueType == RtuTagValueType.S16 ? (Int16)_request.GetRegU16(idx) : _request.GetRegU16(idx);
                                 return true;
                             }
                             break;

@@ -303,7 +303,7 @@ namespace Seal.Modbus
             this.txBufferAdd(0);
             this.txBufferAdd(0);
             this.txBufferAdd(0);
-            this.txBufferAdd((byte)(7 + qty * 2));
+            this.txBufferAdd((byte)(7 + this._requestQuantity * 2));
 
             this._requestFun = MODBUS_FUN16;
 

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Threading;
 using Seal.Modbus;
 using Seal.Target;
 using Xunit;
@@ -54,8 +53,7 @@ namespace Seal.Tests
         {
             TargetConnection connection = Device.Connect();
             connection.StartDefineSet();
-            for (int i = 0; i < 100 && connection.IsOptionUndef; i++) Thread.Sleep(100);
-            Thread.Sleep(300);
+            Device.WaitUntil(() => !connection.IsOptionUndef);
             Assert.Equal(TargetDevice.FW_OPTION_BOAT, Device.Read(5, 1)[0]);
             Assert.Equal(connection.Device.GetExecCommandSymbol("CTX.EXE.RESET"), Device.Read(0x2328, 1)[0]);
 
@@ -68,8 +66,7 @@ namespace Seal.Tests
             Assert.False(connection.IsOptionUndef);
 
             connection.StartDefineReset();
-            for (int i = 0; i < 100 && !connection.IsOptionUndef; i++) Thread.Sleep(100);
-            Thread.Sleep(300);
+            Device.WaitUntil(() => connection.IsOptionUndef);
             Assert.Equal(0, Device.Read(5, 1)[0]);
             connection.Remove();
         }
@@ -122,20 +119,22 @@ namespace Seal.Tests
             List<ModbusTagRequest> regs = new List<ModbusTagRequest> {
                 connection.Device.TargetSchema.GetModbusRequest("CTX.GSM.GID"),
                 connection.Device.TargetSchema.GetModbusRequest("GSM.APN.NAME") };
+            int gid = Device.Read(133, 1)[0];
             Device.Write(133, 0x77);
             int first = 0, second = 0;
-            connection.StartBatchRead("read", regs, (sender, e) => first++);
-            for (int i = 0; i < 50 && first == 0; i++) Thread.Sleep(100);
-            Thread.Sleep(300);
-            Assert.Equal(0x77, regs[0].GetRegU16(0));
-            Assert.Equal(Device.Read(304, 32), regs[1].GetReadBuffer());
+            try
+            {
+                connection.StartBatchRead("read", regs, (sender, e) => first++);
+                Device.WaitUntil(() => first > 0);
+                Assert.Equal(0x77, regs[0].GetRegU16(0));
+                Assert.Equal(Device.Read(304, 32), regs[1].GetReadBuffer());
 
-            connection.StartBatchRead("read", regs, (sender, e) => second++);
-            for (int i = 0; i < 50 && second == 0; i++) Thread.Sleep(100);
-            Thread.Sleep(300);
-            Assert.Equal(1, first);
-            Assert.Equal(1, second);
-            Device.Write(133, 0x5A);
+                connection.StartBatchRead("read", regs, (sender, e) => second++);
+                Device.WaitUntil(() => second > 0);
+                Assert.Equal(1, first);
+                Assert.Equal(1, second);
+            }
+            finally { Device.Write(133, gid); }
             connection.Remove();
         }
     }

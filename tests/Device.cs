@@ -47,13 +47,19 @@ namespace Seal.Tests
             finally { client.Close(); }
         }
 
+        // waits (10 s at most) until done, then for the background work to end
+        public static void WaitUntil(Func<bool> done)
+        {
+            for (int i = 0; i < 100 && !done(); i++) Thread.Sleep(100);
+            Thread.Sleep(500);
+        }
+
         // waits until the last command written to register 0x2328 is the symbol's, and the work ends
         public static void WaitCommand(TargetConnection connection, string symbol)
         {
             int command = connection.Device.GetExecCommandSymbol(symbol);
-            for (int i = 0; i < 100 && Read(0x2328, 1)[0] != command; i++) Thread.Sleep(100);
+            WaitUntil(() => Read(0x2328, 1)[0] == command);
             Assert.Equal(command, Read(0x2328, 1)[0]);
-            Thread.Sleep(500);
         }
 
         // a connection to the device with its firmware option not chosen

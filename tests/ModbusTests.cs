@@ -1,4 +1,6 @@
 using System.IO.Ports;
+using System.Net;
+using System.Net.Sockets;
 using Seal.Modbus;
 using Xunit;
 
@@ -38,6 +40,10 @@ namespace Seal.Tests
                 Assert.False(port.RequestReadFileRecord(1, 9, 0, 2));
                 Assert.False(port.RequestReadHoldingRegisters(1, 65535, 2));
                 Assert.True(port.RequestReadHoldingRegisters(1, 0, 1));
+
+                int before = Device.Read(1003, 1)[0];
+                Assert.False(port.RequestWriteSingleRegister(2, 1003, before + 1));  // no slave 2 answers
+                Assert.Equal(before, Device.Read(1003, 1)[0]);  // nor did slave 1 take it
             }
             finally { port.Close(); }
         }
@@ -62,9 +68,29 @@ namespace Seal.Tests
                 Assert.Equal(new byte[] { 0, 1, 0, 2, 0, 3 }, client.ResponseGetBytes());
 
                 Assert.False(client.RequestReadHoldingRegisters(1, 40000, 1));
+                Assert.False(client.RequestReadHoldingRegisters(1, 40001 + 65535, 2));  // exception reply
+                Assert.True(client.RequestReadHoldingRegisters(2, 42003, 1));  // the unit it names answers
+                Assert.Equal(new[] { 99 }, client.ResponseGetRegisters());
             }
             finally { client.Close(); }
             Assert.False(client.IsOpen());
+        }
+
+        [Fact]
+        public void TcpClientRequestFailsWhenThePeerIsSilentOrCloses()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            ModbusTcpIpClient client = new ModbusTcpIpClient();
+            Assert.True(client.Open("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port));
+            Socket peer = listener.AcceptSocket();
+            try
+            {
+                Assert.False(client.RequestReadHoldingRegisters(1, 40001, 1));  // no answer in time
+                peer.Shutdown(SocketShutdown.Send);
+                Assert.False(client.RequestReadHoldingRegisters(1, 40001, 1));  // closed before answering
+            }
+            finally { client.Close(); peer.Close(); listener.Stop(); }
         }
     }
 }

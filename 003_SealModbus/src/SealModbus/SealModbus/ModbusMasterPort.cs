@@ -464,7 +464,7 @@ namespace Seal.Modbus
  *	(1) Request
  *		No.	Start		Size	Description		Value
  *		-	----------	-----	-------------	---------
- *		1	at 0x0000	 1		SLAVE ADDRESS	0x01 (fixed)
+ *		1	at 0x0000	 1		SLAVE ADDRESS	slaveAdu
  *		2	at 0x0001	 1		FUNCTION CODE	0x03 (fixed)
  *		3	at 0x0002	 1		ADDR_HIGH_BITE
  *		4	at 0x0003	 1		ADDR_LOW_BITE
@@ -475,7 +475,7 @@ namespace Seal.Modbus
  *	(2) Response ( if Ok )
  *		No.	Start		Size	Description		Value
  *		-	----------	-----	-------------	---------
- *		1	at 0x0000	 1		SLAVE ADDRESS	0x01 (fixed)
+ *		1	at 0x0000	 1		SLAVE ADDRESS	slaveAdu
  *		2	at 0x0001	 1		FUNCTION CODE	0x03 (fixed)
  *		3	at 0x0002	 1		BYTE COUNT		2*N
  *		4	at 0x0003	2*N		DATA-1 .. DATA-n
@@ -484,7 +484,7 @@ namespace Seal.Modbus
  *	(3) Response ( if Exception )
  *		No.	Start		Size	Description		Value
  *		-	----------	-----	-------------	---------
- *		1	at 0x0000	 1		SLAVE ADDRESS	0x01 (fixed)
+ *		1	at 0x0000	 1		SLAVE ADDRESS	slaveAdu
  *		2	at 0x0001	 1		FUNCTION CODE	0x83 (fixed)
  *		3	at 0x0002	 1		EXCEPT. CODE	n/a
  *		4	at 0x0003	 2		CRC				n/a
@@ -515,7 +515,7 @@ namespace Seal.Modbus
 				LogHelper.Message.AddInfo(String.Format("Read Holding Registers: ADDR {0} QTY {1}", addr, qty));
 			}
 
-			txBufferAdd((byte)(1));								// Slave Address
+			txBufferAdd(_requestAdu);							// Slave Address
 			txBufferAdd(_requestFun);							// Function Code
 			txBufferAdd((byte)((_requestAddr     >> 8) & 0xff));// Start Address HIGH_BITE
 			txBufferAdd((byte)((_requestAddr     >> 0) & 0xff));// Start Address LOW_BITE
@@ -545,7 +545,7 @@ namespace Seal.Modbus
  *	(1) Request
  *		No.	Start		Size	Description		Value
  *		-	----------	-----	-------------	---------
- *		1	at 0x0000	 1		SLAVE ADDRESS	0x01 (fixed)
+ *		1	at 0x0000	 1		SLAVE ADDRESS	slaveAdu
  *		2	at 0x0001	 1		FUNCTION CODE	0x04 (fixed)
  *		3	at 0x0002	 1		Starting Address Hi
  *		4	at 0x0003	 1		Starting Address Lo
@@ -556,7 +556,7 @@ namespace Seal.Modbus
  *	(2) Response ( if Ok )
  *		No.	Start		Size	Description		Value
  *		-	----------	-----	-------------	---------
- *		1	at 0x0000	 1		SLAVE ADDRESS	0x01 (fixed)
+ *		1	at 0x0000	 1		SLAVE ADDRESS	slaveAdu
  *		2	at 0x0001	 1		FUNCTION CODE	0x04 (fixed)
  *		3	at 0x0002	 1		Byte Count		2*N
  *		4	at 0x0003	2*N		DATA-1 .. DATA-n
@@ -565,7 +565,7 @@ namespace Seal.Modbus
  *	(3) Response ( if Exception )
  *		No.	Start		Size	Description		Value
  *		-	----------	-----	-------------	---------
- *		1	at 0x0000	 1		SLAVE ADDRESS	0x01 (fixed)
+ *		1	at 0x0000	 1		SLAVE ADDRESS	slaveAdu
  *		2	at 0x0001	 1		FUNCTION CODE	0x84 (fixed)
  *		3	at 0x0002	 1		EXCEPT. CODE	n/a
  *		4	at 0x0003	 2		CRC				n/a
@@ -596,7 +596,7 @@ namespace Seal.Modbus
 				LogHelper.Message.AddInfo(String.Format("Read Input Registers: ADDR {0} QTY {1}", addr, qty));
 			}
 
-			txBufferAdd((byte)(1));								// Slave Address
+			txBufferAdd(_requestAdu);							// Slave Address
 			txBufferAdd(_requestFun);							// Function Code
 			txBufferAdd((byte)((_requestAddr     >> 8) & 0xff));// Start Address HIGH_BITE
 			txBufferAdd((byte)((_requestAddr     >> 0) & 0xff));// Start Address LOW_BITE
@@ -624,7 +624,7 @@ namespace Seal.Modbus
  *	(4) Request
  *		No.	Start		Size	Description		Value
  *		-	----------	-----	-------------	---------
- *		1	at 0x0000	 1		SLAVE ADDRESS	0x01 (fixed)
+ *		1	at 0x0000	 1		SLAVE ADDRESS	slaveAdu
  *		2	at 0x0001	 1		FUNCTION CODE	0x06 (fixed)
  *		3	at 0x0002	 2		REGISTER ADDRESS
  *		4	at 0x0004	 2		RESGISTER VALUE
@@ -633,7 +633,7 @@ namespace Seal.Modbus
  *	(5) Response ( if Ok )
  *		No.	Start		Size	Description		Value
  *		-	----------	-----	-------------	---------
- *		1	at 0x0000	 1		SLAVE ADDRESS	0x01 (fixed)
+ *		1	at 0x0000	 1		SLAVE ADDRESS	slaveAdu
  *		2	at 0x0001	 1		FUNCTION CODE	0x06 (fixed)
  *		3	at 0x0002	 2		REGISTER ADDRESS
  *		4	at 0x0004	 2		RESGISTER VALUE
@@ -642,7 +642,7 @@ namespace Seal.Modbus
  *	(6) Response ( if Exception )
  *		No.	Start		Size	Description		Value
  *		-	----------	-----	-------------	---------
- *		1	at 0x0000	 1		SLAVE ADDRESS	0x01 (fixed)
+ *		1	at 0x0000	 1		SLAVE ADDRESS	slaveAdu
  *		2	at 0x0001	 1		FUNCTION CODE	0x86 (fixed)
  *		3	at 0x0002	 1		EXCEPT. CODE	n/a
  *		4	at 0x0003	 2		CRC				n/a
@@ -673,7 +673,7 @@ namespace Seal.Modbus
 				LogHelper.Message.AddInfo(String.Format("Write Single Register: ADDR {0} VAL {1}", addr, val));
 			}
 
-			txBufferAdd((byte)(1));								// Slave Address
+			txBufferAdd(_requestAdu);							// Slave Address
 			txBufferAdd(_requestFun);							// Function Code
 			txBufferAdd((byte)((_requestAddr     >> 8) & 0xff));// Start Address HIGH_BITE
 			txBufferAdd((byte)((_requestAddr     >> 0) & 0xff));// Start Address LOW_BITE
@@ -701,7 +701,7 @@ namespace Seal.Modbus
  *	(7) Request
  *		No.	Start		Size	Description		Value
  *		-	----------	-----	-------------	---------
- *		1	at 0x0000	 1		SLAVE ADDRESS	0x01 (fixed)
+ *		1	at 0x0000	 1		SLAVE ADDRESS	slaveAdu
  *		2	at 0x0001	 1		FUNCTION CODE	0x10 (fixed)
  *		3	at 0x0002	 2		REGISTER ADDRESS n/a
  *		4	at 0x0004	 2		QUANTITY		N
@@ -712,7 +712,7 @@ namespace Seal.Modbus
  *	(8) Response ( if Ok )
  *		No.	Start		Size	Description		Value
  *		-	----------	-----	-------------	---------
- *		1	at 0x0000	 1		SLAVE ADDRESS	0x01 (fixed)
+ *		1	at 0x0000	 1		SLAVE ADDRESS	slaveAdu
  *		2	at 0x0001	 1		FUNCTION CODE	0x10 (fixed)
  *		3	at 0x0002	 2		REGISTER ADDRESS	first register address
  *		4	at 0x0004	 2		QUANTITY		N
@@ -721,7 +721,7 @@ namespace Seal.Modbus
  *	(9) Response ( if Exception )
  *		No.	Start		Size	Description		Value
  *		-	----------	-----	-------------	---------
- *		1	at 0x0000	 1		SLAVE ADDRESS	0x01 (fixed)
+ *		1	at 0x0000	 1		SLAVE ADDRESS	slaveAdu
  *		2	at 0x0001	 1		FUNCTION CODE	0x90 (fixed)
  *		3	at 0x0002	 1		EXCEPT. CODE	n/a
  *		4	at 0x0003	 2		CRC				n/a
@@ -752,7 +752,7 @@ namespace Seal.Modbus
 				LogHelper.Message.AddInfo(String.Format("Read Write Registers: ADDR {0} QTY {1} <", addr, qty));
 			}
 
-			txBufferAdd((byte)(1));								// Slave Address
+			txBufferAdd(_requestAdu);							// Slave Address
 			txBufferAdd(_requestFun);							// Function Code
 			txBufferAdd((byte)((_requestAddr     >> 8) & 0xff));// Start Address HIGH_BITE
 			txBufferAdd((byte)((_requestAddr     >> 0) & 0xff));// Start Address LOW_BITE
@@ -783,7 +783,7 @@ namespace Seal.Modbus
  *	(10) Request
  *		No.	Start		Size	Description		Value
  *		-	----------	-----	-------------	---------
- *		1	at 0x0000	 1		SLAVE ADDRESS	0x01 (fixed)
+ *		1	at 0x0000	 1		SLAVE ADDRESS	slaveAdu
  *		2	at 0x0001	 1		FUNCTION CODE	0x14 (fixed)
  *		3	at 0x0002	 1		BYTE COUNT		0x07 (fixed)
  *		4	at 0x0003	 1		REFERENCE TYPE	0x06 (fixed)
@@ -795,7 +795,7 @@ namespace Seal.Modbus
  *	(11) Response ( if Ok )
  *		No.	Start		Size	Description		Value
  *		-	----------	-----	-------------	---------
- *		1	at 0x0000	 1		SLAVE ADDRESS	0x01 (fixed)
+ *		1	at 0x0000	 1		SLAVE ADDRESS	slaveAdu
  *		2	at 0x0001	 1		FUNCTION CODE	0x14 (fixed)
  *		3	at 0x0002	 1		RESPONSE DATA LENGTH
  *		4	at 0x0003	 1		FILE RESP. LENGTH
@@ -806,7 +806,7 @@ namespace Seal.Modbus
  *	(12) Response ( if Exception )
  *		No.	Start		Size	Description		Value
  *		-	----------	-----	-------------	---------
- *		1	at 0x0000	 1		SLAVE ADDRESS	0x01 (fixed)
+ *		1	at 0x0000	 1		SLAVE ADDRESS	slaveAdu
  *		2	at 0x0001	 1		FUNCTION CODE	0x94 (fixed)
  *		3	at 0x0002	 1		EXCEPT. CODE	n/a
  *		4	at 0x0003	 2		CRC				n/a
@@ -835,7 +835,7 @@ namespace Seal.Modbus
 				LogHelper.Message.AddInfo(String.Format("Read File: FILE {0} REC {1} QTY {2} <", fln, rec, qty));
 			}
 
-			txBufferAdd((byte)(1));						// Slave Address
+			txBufferAdd(_requestAdu);					// Slave Address
 			txBufferAdd(_requestFun);					// Function Code
 			txBufferAdd((byte)(0x07));					// byte count
 			txBufferAdd((byte)(0x06));					// reference Type

@@ -13,7 +13,7 @@ namespace Seal.Modbus
     /// Based on .NET frameworks using Ethernet library Sockets (http://msdn.microsoft.com/fr-fr/library/system.net.sockets.aspx)
     /// 
     /// - For every RequestXXX(), a transaction with the peer device is started.
-    ///   The Request method returns only when transaction is completed.
+    ///   The Request method returns only when transaction is completed, or after the response time out.
     /// 
     /// - An Abort() method is supplied to cancel a pending transaction. Timouts should be adusted accordingly by
     ///   the master application.
@@ -190,7 +190,7 @@ namespace Seal.Modbus
 
             if (this._isTraceEnabled) LogHelper.Message.AddInfo(string.Format("Read Holding Registers: ADDR {0} QTY {1}", addr, qty), false);
 
-            this.txBufferAdd(1);
+            this.txBufferAdd(this._requestAdu);
             this.txBufferAdd(this._requestFun);
             this.txBufferAdd((byte)((this._requestAddr >> 8) & 0xFF));
             this.txBufferAdd((byte)(this._requestAddr & 0xFF));
@@ -229,7 +229,7 @@ namespace Seal.Modbus
 
             if (this._isTraceEnabled) LogHelper.Message.AddInfo(string.Format("Read Input Registers: ADDR {0} QTY {1}", addr, qty), false);
 
-            this.txBufferAdd(1);
+            this.txBufferAdd(this._requestAdu);
             this.txBufferAdd(this._requestFun);
             this.txBufferAdd((byte)((this._requestAddr >> 8) & 0xFF));
             this.txBufferAdd((byte)(this._requestAddr & 0xFF));
@@ -270,7 +270,7 @@ namespace Seal.Modbus
 
             if (this._isTraceEnabled) LogHelper.Message.AddInfo(string.Format("Write Single Register: ADDR {0} VAL {1}", addr, val), false);
 
-            this.txBufferAdd(1);
+            this.txBufferAdd(this._requestAdu);
             this.txBufferAdd(this._requestFun);
             this.txBufferAdd((byte)((this._requestAddr >> 8) & 0xFF));
             this.txBufferAdd((byte)(this._requestAddr & 0xFF));
@@ -309,7 +309,7 @@ namespace Seal.Modbus
 
             if (this._isTraceEnabled) LogHelper.Message.AddInfo(string.Format("Read Write Registers: ADDR {0} QTY {1} <", addr, qty), false);
 
-            this.txBufferAdd(1);
+            this.txBufferAdd(this._requestAdu);
             this.txBufferAdd(this._requestFun);
             this.txBufferAdd((byte)((this._requestAddr >> 8) & 0xFF));
             this.txBufferAdd((byte)(this._requestAddr & 0xFF));
@@ -350,7 +350,7 @@ namespace Seal.Modbus
 
             if (this._isTraceEnabled) LogHelper.Message.AddInfo(string.Format("Read File: FILE {0} REC {1} QTY {2} <", fln, rec, qty), false);
 
-            this.txBufferAdd(1);
+            this.txBufferAdd(this._requestAdu);
             this.txBufferAdd(this._requestFun);
             this.txBufferAdd(7);
             this.txBufferAdd(6);
@@ -461,6 +461,7 @@ namespace Seal.Modbus
 
                 try
                 {
+                    this._clientSocket.ReceiveTimeout = _RESPONSE_TOUT * 100;
                     rxcount = this._clientSocket.Receive(rxbuf);
                 }
                 catch (Exception ex)
@@ -528,6 +529,7 @@ namespace Seal.Modbus
                     {
                         if (this._isTraceEnabled) LogHelper.Message.AddError(string.Format("Response Exception Error : {0}", this._responseFunction.ToString("X2")), false);
                         this._rxReadIdx = 9;
+                        return false;
                     }
                     else
                     {
@@ -535,6 +537,10 @@ namespace Seal.Modbus
                         this._rxReadIdx = 0;
                         return false;
                     }
+                }
+                else
+                {
+                    return false;
                 }
             }
             else

@@ -97,6 +97,7 @@ namespace Seal.Tests
             Assert.True(obj.ExistsCondition("LOW"));
             Assert.Equal("Device 1 Low", obj.Conditions[0].Label);
             Assert.Equal(5u, cls.Conditions.Single().Code);
+            Assert.Equal("Alarm ALARM", cls.Conditions.Single().Label);  // a class condition has no object
             Assert.Equal(0x10000u, cls.Actions.Single().GetCode());
 
             SchemaFunction function = cls.Functions.Single();
@@ -272,6 +273,9 @@ namespace Seal.Tests
             Assert.False(info.IsEqualTo(new SchemaInfoCode(0x0802, 3600, 201, 30105, 100)));
             Assert.Equal(1, info.FW_OPTION);
             Assert.Equal(2, info.KIT_OPTION);
+            SchemaInfoCode option0 = new SchemaInfoCode(0x0802, 3600, 201, 30005, 100, 0);
+            option0.KIT_OPTION = 3;
+            Assert.Equal(0x0300, option0.OPTIONS);
             Assert.Equal("RTU_0802_3600", info.GetRtuCode());
 
             var sb = new System.Text.StringBuilder();

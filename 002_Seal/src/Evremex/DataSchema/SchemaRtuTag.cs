@@ -43,7 +43,7 @@ namespace Seal.Schema
             _parent = parent;
             _children = new List<SchemaRtuTag>();
 
-            if (xnode != null)
+            if (xnode is XmlElement)
             {
                 XmlElement element = xnode as XmlElement;
                 if (element.Name == "TAG")

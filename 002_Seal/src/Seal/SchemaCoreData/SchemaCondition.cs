@@ -50,7 +50,7 @@ namespace Seal.Schema
             {
                 if (_label == null)
                 {
-                    if (_object.Label != _shortlabel) 
+                    if (_object != null && _object.Label != _shortlabel) 
                         _label = String.Format("{0} {1}", _object.Label, _shortlabel);
                     else
                         _label = String.Format("{0} {1}", _shortlabel, _key);

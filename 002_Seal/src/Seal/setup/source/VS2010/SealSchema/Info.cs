@@ -76,7 +76,7 @@ namespace Seal.Schema
     public int KIT_OPTION
     {
       get { return _options > -1 ? ((_options >> 8) & 0x00FF) : 0; }
-      set { if (_options > 0) _options = ((value & 0x00FF) << 8) + (_options & 0x00FF); }
+      set { if (_options > -1) _options = ((value & 0x00FF) << 8) + (_options & 0x00FF); }
     }
 
     //Whole value

@@ -72,6 +72,8 @@ namespace Seal.Tests
                 Device.WaitCommand(connection, "CTX.EXE.RESET.CONFIG");
                 System.Threading.Thread.Sleep(1500);
                 Assert.Equal(0x0011, Device.Read(0x2328, 1)[0]);  // neither saved nor reset
+
+                Assert.Contains("Error None " + ConnectionTests.CannotOpen, Device.Unplugged(() => connection.StartConfigUpload(false), ConnectionTests.CannotOpen));
             }
             finally { Device.Write(116, imsi); Device.Write(300, settings); }
             connection.Remove();

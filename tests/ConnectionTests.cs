@@ -8,6 +8,8 @@ namespace Seal.Tests
 {
     public class ConnectionTests
     {
+        public const string CannotOpen = "The device port cannot be opened";
+
         [Fact]
         public void ConnectReadsTheDeviceIdentity()
         {
@@ -39,12 +41,13 @@ namespace Seal.Tests
         [Fact]
         public void NoDeviceOrNoModelDoesNotConnect()
         {
-            TargetConnection connection = new TargetConnection(null);
+            TargetConnection connection = Device.Connect();
             Assert.False(connection.TestConnection(Device.Port + ".none"));
             Device.Write(4, 101);  // a firmware model that no model file names
             try { Assert.False(connection.TestConnection(Device.Port)); }
             finally { Device.Write(4, 100); }
             Assert.False(connection.IsDeviceConnected);
+            Assert.Null(connection.Device.MODEM_IMEI);  // nothing is left of the model before
             connection.Remove();
         }
 
@@ -52,6 +55,8 @@ namespace Seal.Tests
         public void DefineSetChoosesTheBoatOptionAndDefineResetClearsIt()
         {
             TargetConnection connection = Device.Connect();
+            Assert.Contains("Error None " + CannotOpen, Device.Unplugged(connection.StartDefineSet, CannotOpen));
+            Assert.True(connection.IsOptionUndef);  // not chosen
             connection.StartDefineSet();
             Device.WaitUntil(() => !connection.IsOptionUndef);
             Assert.Equal(TargetDevice.FW_OPTION_BOAT, Device.Read(5, 1)[0]);
@@ -64,6 +69,8 @@ namespace Seal.Tests
             Assert.Equal(1, connection.Device.TargetModelOption);
             Assert.Equal(DeviceModelState.Compatible, connection.Device.ModelState);
             Assert.False(connection.IsOptionUndef);
+            Device.Unplugged(connection.StartDefineReset, CannotOpen);
+            Assert.False(connection.IsOptionUndef);  // still chosen
 
             connection.StartDefineReset();
             Device.WaitUntil(() => connection.IsOptionUndef);
@@ -133,6 +140,9 @@ namespace Seal.Tests
                 Device.WaitUntil(() => second > 0);
                 Assert.Equal(1, first);
                 Assert.Equal(1, second);
+
+                Assert.Contains("Error None " + CannotOpen, Device.Unplugged(() => connection.StartBatchRead("read", regs, (sender, e) => first++), CannotOpen));
+                Assert.Equal(2, first);
             }
             finally { Device.Write(133, gid); }
             connection.Remove();

@@ -54,6 +54,23 @@ namespace Seal.Tests
             Thread.Sleep(500);
         }
 
+        // what the program logs once the action, run while the device's port is gone (its cable pulled),
+        // has logged the expected text (10 s at most)
+        public static string Unplugged(Action action, string expected)
+        {
+            TextWriter console = Console.Out;
+            StringWriter log = new StringWriter();
+            Console.SetOut(log);
+            File.Move(Port, Port + ".unplugged");
+            try
+            {
+                action();
+                WaitUntil(() => { lock (Console.Out) return log.ToString().Contains(expected); });
+            }
+            finally { File.Move(Port + ".unplugged", Port); Console.SetOut(console); }
+            return log.ToString();
+        }
+
         // waits until the last command written to register 0x2328 is the symbol's, and the work ends
         public static void WaitCommand(TargetConnection connection, string symbol)
         {

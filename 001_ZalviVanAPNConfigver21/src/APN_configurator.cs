@@ -107,6 +107,9 @@ public class TargetDevice {
 			if(this._schemaModel != null) {
 				this._schemaModel.Remove();
 				this._schemaModel = null;
+				this._adapterCtx = null;
+				this._adapterApp = null;
+				this._adapterGsm = null;
 			}
 
 			string filename = string.Format("target_{0}_{1}_{2}_{3}.xml", dataInfo.FW_CODE.ToString("D4"), dataInfo.FW_REVISION.ToString("D4"), dataInfo.FW_MODEL.ToString("D4"), dataInfo.FW_OPTION.ToString());

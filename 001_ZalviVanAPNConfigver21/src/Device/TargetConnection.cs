@@ -6,6 +6,7 @@ using System.Threading;
 using Seal;
 using Seal.Properties;
 using Seal.Modbus;
+using Seal.Logger;
 using System.CodeDom.Compiler;
 using System.Windows.Forms;
 using System.Diagnostics;
@@ -719,6 +720,7 @@ namespace Seal.Target
 		{
 			if (e.Error != null)
 			{
+				LogHelper.Message.AddError(e.Error.Message);
 				closeSerialPort();
 			}
 
@@ -807,7 +809,10 @@ namespace Seal.Target
 
 		private void background_DefineSetCompleted(object sender, RunWorkerCompletedEventArgs e)
 		{
-			_isOptionUndef = false;
+			if (e.Error != null)
+				LogHelper.Message.AddError(e.Error.Message);
+			else
+				_isOptionUndef = false;
 
 			_bw.DoWork -= new DoWorkEventHandler(background_DoDefineSet);
 			_bw.ProgressChanged -= new ProgressChangedEventHandler(background_DefineProgressChanged);
@@ -822,7 +827,10 @@ namespace Seal.Target
 			_bw.RunWorkerCompleted -= new RunWorkerCompletedEventHandler(background_DefineResetCompleted);
 
 			closeSerialPort();
-			_isOptionUndef = true;
+			if (e.Error != null)
+				LogHelper.Message.AddError(e.Error.Message);
+			else
+				_isOptionUndef = true;
 		}
 
 		#endregion  // bg_thread_define
@@ -883,6 +891,8 @@ namespace Seal.Target
 
 		private void background_BatchReadCompleted(object sender, RunWorkerCompletedEventArgs e)
 		{
+			if (e.Error != null)
+				LogHelper.Message.AddError(e.Error.Message);
 			OnBatchComplete(EventArgs.Empty);
 			BatchCompleteEvent -= _batchHandler;
 

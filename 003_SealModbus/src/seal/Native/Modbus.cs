@@ -83,6 +83,7 @@ namespace Seal.Modbus
             {
                 IPEndPoint endp = new IPEndPoint(ip, port);
                 Socket s = new Socket(endp.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
+                s.ReceiveTimeout = _RESPONSE_TOUT * 100;
                 s.Connect(endp);
 
                 if (s.Connected)
@@ -461,7 +462,6 @@ namespace Seal.Modbus
 
                 try
                 {
-                    this._clientSocket.ReceiveTimeout = _RESPONSE_TOUT * 100;
                     rxcount = this._clientSocket.Receive(rxbuf);
                 }
                 catch (Exception ex)

@@ -45,7 +45,7 @@ namespace Seal.Schema
         public List<SchemaCondition> Conditions { get { return _conditions; } }
         public List<SchemaAction> Actions       { get { return _actions; } }
         public List<SchemaFunction> Functions   { get { return _functions; } }
-        public List<SchemaBitfield> Bifields    { get { return _bitfields; } }
+        public List<SchemaBitfield> Bitfields    { get { return _bitfields; } }
         public List<SchemaEnumeration> Enumerations    { get { return _enumerations; } }
 
         public SchemaClass(SchemaModel model, XmlNode xnode)

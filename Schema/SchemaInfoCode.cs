@@ -55,13 +55,13 @@ namespace Seal.Schema
     }
     //revision * 100 + release
     private int _fullVersion;
-    public int FirwareFullVersion
+    public int FirmwareFullVersion
     {
       get { return _fullVersion; }
     }
     //ex: 99 
     private int _buildCount;
-    public int FirwareBuildCount
+    public int FirmwareBuildCount
     {
       get { return _buildCount; }
     }
@@ -276,7 +276,7 @@ namespace Seal.Schema
       if (info.FW_CODE != FW_CODE) return false;
       if (info.FW_MODEL != FW_MODEL) return false;
       if (info.FW_OPTION != -1 && FW_OPTION != -1 && info.FW_OPTION != FW_OPTION) return false;
-      return (FirwareFullVersion > info.FirwareFullVersion);
+      return (FirmwareFullVersion > info.FirmwareFullVersion);
     }
 
     //Machineid and code are equals and this model is older than info
@@ -294,7 +294,7 @@ namespace Seal.Schema
       if (info == null) return false;
       if (info.MACHINE_ID != MACHINE_ID) return false;
       if (info.FW_CODE != FW_CODE) return false;
-      if (info.FirwareFullVersion != FirwareFullVersion) return false;
+      if (info.FirmwareFullVersion != FirmwareFullVersion) return false;
       if (info.FW_MODEL != FW_MODEL) return false;
       if (info.FW_OPTION != -1 && FW_OPTION != -1 && info.FW_OPTION != FW_OPTION) return false;
       return true;
@@ -306,12 +306,12 @@ namespace Seal.Schema
       if (info == null) return -6;
       if (info.MACHINE_ID != MACHINE_ID) return -5;
       if (info.FW_CODE != FW_CODE) return -4;
-      if (FirwareFullVersion != info.FirwareFullVersion)
+      if (FirmwareFullVersion != info.FirmwareFullVersion)
       {
-        if (FirwareFullVersion > info.FirwareFullVersion) return -1; else if (FirwareFullVersion < info.FirwareFullVersion) return 1;
+        if (FirmwareFullVersion > info.FirmwareFullVersion) return -1; else if (FirmwareFullVersion < info.FirmwareFullVersion) return 1;
       }
-      if (FirwareBuildCount > info.FirwareBuildCount) return -1;
-      if (FirwareBuildCount < info.FirwareBuildCount) return 1;
+      if (FirmwareBuildCount > info.FirmwareBuildCount) return -1;
+      if (FirmwareBuildCount < info.FirmwareBuildCount) return 1;
       return 0;
     }
 
@@ -321,8 +321,8 @@ namespace Seal.Schema
       if (info == null) return -6;
       if (info.MACHINE_ID != MACHINE_ID) return -5;
       if (info.FW_CODE != FW_CODE) return -4;
-      if (FirwareFullVersion > info.FirwareFullVersion) return -1;
-      if (FirwareFullVersion < info.FirwareFullVersion) return 1;
+      if (FirmwareFullVersion > info.FirmwareFullVersion) return -1;
+      if (FirmwareFullVersion < info.FirmwareFullVersion) return 1;
       return 0;
     }
 
@@ -334,8 +334,8 @@ namespace Seal.Schema
       if (info.FW_CODE != FW_CODE) return -4;
       if (info.FW_MODEL != FW_MODEL) return -3;
       if (info.FW_OPTION != -1 && FW_OPTION != -1 && info.FW_OPTION != FW_OPTION) return -2;
-      if (FirwareFullVersion > info.FirwareFullVersion) return -1;
-      if (FirwareFullVersion < info.FirwareFullVersion) return 1;
+      if (FirmwareFullVersion > info.FirmwareFullVersion) return -1;
+      if (FirmwareFullVersion < info.FirmwareFullVersion) return 1;
       return 0;
     }
 

@@ -231,7 +231,7 @@ namespace Seal.Schema
         {
             if ((key != null) && _tags.ContainsKey(key))
             {
-                return _tags[key].TryGeValuetF32(out value);
+                return _tags[key].TryGetValueF32(out value);
             }
             value = 0.0f;
             return false;

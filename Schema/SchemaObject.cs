@@ -74,10 +74,10 @@ namespace Seal.Schema
           Seal.Logger.LogHelper.Message.AddDebug(string.Format("RtuModel: XML TAG {0}", xml.OuterXml));
           return;
         }
-        XmlNodeList node_conditions = node.GetElementsByTagName("CONDITIONS");
-        if (node_conditions != null && node_conditions[0] != null)
+        XmlNodeList node_list = node.GetElementsByTagName("CONDITIONS");
+        if (node_list != null && node_list[0] != null)
         {
-          foreach (XmlNode c in node_conditions[0].ChildNodes)
+          foreach (XmlNode c in node_list[0].ChildNodes)
           {
             if (c.Name == "CONDITION")
             {
@@ -88,10 +88,10 @@ namespace Seal.Schema
           }
         }
 
-        node_conditions = node.GetElementsByTagName("POINTS");
-        if (node_conditions != null && node_conditions[0] != null)
+        node_list = node.GetElementsByTagName("POINTS");
+        if (node_list != null && node_list[0] != null)
         {
-          foreach (XmlNode p in node_conditions[0].ChildNodes)
+          foreach (XmlNode p in node_list[0].ChildNodes)
           {
             if (p.Name == "POINT")
             {
@@ -102,10 +102,10 @@ namespace Seal.Schema
           }
         }
 
-        node_conditions = node.GetElementsByTagName("FIELDS");
-        if (node_conditions != null && node_conditions[0] != null)
+        node_list = node.GetElementsByTagName("FIELDS");
+        if (node_list != null && node_list[0] != null)
         {
-          foreach (XmlNode f in node_conditions[0].ChildNodes)
+          foreach (XmlNode f in node_list[0].ChildNodes)
           {
             if (f.Name == "FIELD")
             {
@@ -116,10 +116,10 @@ namespace Seal.Schema
           }
         }
 
-        node_conditions = node.GetElementsByTagName("ACTIONS");
-        if (node_conditions != null && node_conditions[0] != null)
+        node_list = node.GetElementsByTagName("ACTIONS");
+        if (node_list != null && node_list[0] != null)
         {
-          foreach (XmlNode a in node_conditions[0].ChildNodes)
+          foreach (XmlNode a in node_list[0].ChildNodes)
           {
             if (a.Name == "ACTION")
             {

@@ -243,7 +243,7 @@ namespace Seal.Schema
             value = 0;
             return false;
         }
-        public bool TryGeValuetF32(out float value)
+        public bool TryGetValueF32(out float value)
         {
             if (_request != null && _values <= 1)
             { // not for groups

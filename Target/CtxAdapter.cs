@@ -82,9 +82,9 @@ namespace Seal.Target
 
                 if (this._tagModemIMEI != null)
                 {
-                    Modbus.ModbusTagRequest r2 = this._tagModemIMEI.GetRequest();
-                    this._connection.QueueReadRequest(r2);
-                    this.MODEM_IMEI = Modbus.ModbusHelper.GetRegIMEI_ID(r2.GetReadBuffer());
+                    Modbus.ModbusTagRequest r = this._tagModemIMEI.GetRequest();
+                    this._connection.QueueReadRequest(r);
+                    this.MODEM_IMEI = Modbus.ModbusHelper.GetRegIMEI_ID(r.GetReadBuffer());
                 }
 
                 if (this._tagSimICCID != null)

@@ -23,10 +23,10 @@ namespace Seal.Target
 		const int CMD_EXE_FW_END = 0xFB02;
 
 		const long K60_FW_START = 0x1000;
-		const long K60_FW_LENGHT = 0x7F000;
+		const long K60_FW_LENGTH = 0x7F000;
 		const long K60_FW_INFO = 0x7EFF0;
 		const long K64_FW_START = 0x2000;
-		const long K64_FW_LENGHT = 0xFE000;
+		const long K64_FW_LENGTH = 0xFE000;
 		const long K64_FW_INFO = 0xFDFF0;
 
 		MainForm _mainForm = null;

@@ -113,7 +113,7 @@ public class TargetDevice {
 			}
 
 			string filename = string.Format("target_{0}_{1}_{2}_{3}.xml", dataInfo.FW_CODE.ToString("D4"), dataInfo.FW_REVISION.ToString("D4"), dataInfo.FW_MODEL.ToString("D4"), dataInfo.FW_OPTION.ToString());
-			if (!initalizaSchema(filename))
+			if (!initializeSchema(filename))
 				return false;
 
 			int cmp = this._schemaModel.CompareOptions(dataInfo);
@@ -273,7 +273,7 @@ public class TargetDevice {
 		}
 	}
 
-	private bool initalizaSchema(string filename) {
+	private bool initializeSchema(string filename) {
 		this._schemaModel = new SchemaModel(System.IO.Path.Combine(Application.StartupPath, "models", filename));
 
 		if(this._schemaModel.IsLegal) {

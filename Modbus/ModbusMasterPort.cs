@@ -519,7 +519,7 @@ namespace Seal.Modbus
 			txBufferAdd(_requestFun);							// Function Code
 			txBufferAdd((byte)((_requestAddr     >> 8) & 0xff));// Start Address HIGH_BITE
 			txBufferAdd((byte)((_requestAddr     >> 0) & 0xff));// Start Address LOW_BITE
-			txBufferAdd((byte)(0));								// Addr Range HIGH_BITE
+			txBufferAdd(0);								// Addr Range HIGH_BITE
 			txBufferAdd((byte)((_requestQuantity >> 0) & 0xff));// Addr Range LOW_BITE
 			txBufferAdd_CRC((byte)((_txCRC >> 0) & 0xff));      // CRC
 			txBufferAdd_CRC((byte)((_txCRC >> 8) & 0xff));
@@ -600,7 +600,7 @@ namespace Seal.Modbus
 			txBufferAdd(_requestFun);							// Function Code
 			txBufferAdd((byte)((_requestAddr     >> 8) & 0xff));// Start Address HIGH_BITE
 			txBufferAdd((byte)((_requestAddr     >> 0) & 0xff));// Start Address LOW_BITE
-			txBufferAdd((byte)(0));								// Addr Range HIGH_BITE
+			txBufferAdd(0);								// Addr Range HIGH_BITE
 			txBufferAdd((byte)((_requestQuantity >> 0) & 0xff));// Addr Range LOW_BITE
 			txBufferAdd_CRC((byte)((_txCRC >> 0) & 0xff));		// CRC
 			txBufferAdd_CRC((byte)((_txCRC >> 8) & 0xff));
@@ -756,7 +756,7 @@ namespace Seal.Modbus
 			txBufferAdd(_requestFun);							// Function Code
 			txBufferAdd((byte)((_requestAddr     >> 8) & 0xff));// Start Address HIGH_BITE
 			txBufferAdd((byte)((_requestAddr     >> 0) & 0xff));// Start Address LOW_BITE
-			txBufferAdd((byte)(0));								// Quantity HIGH_BITE
+			txBufferAdd(0);								// Quantity HIGH_BITE
 			txBufferAdd((byte)((_requestQuantity >> 0) & 0xff));// Quantity LOW_BITE
 			txBufferAdd((byte)(_requestQuantity * 2));				// Byte NUM
 
@@ -837,14 +837,14 @@ namespace Seal.Modbus
 
 			txBufferAdd(_requestAdu);					// Slave Address
 			txBufferAdd(_requestFun);					// Function Code
-			txBufferAdd((byte)(0x07));					// byte count
-			txBufferAdd((byte)(0x06));					// reference Type
-			txBufferAdd((byte)(0));						// file number
+			txBufferAdd(0x07);					// byte count
+			txBufferAdd(0x06);					// reference Type
+			txBufferAdd(0);						// file number
 			txBufferAdd((byte)(_requestFile));
 			txBufferAdd((byte)((_requestRecord     >> 8) & 0xff));
 			txBufferAdd((byte)((_requestRecord     >> 0) & 0xff));
 
-			txBufferAdd((byte)(0));		// record length
+			txBufferAdd(0);		// record length
 			txBufferAdd((byte)(_requestQuantity));
 
 			txBufferAdd_CRC((byte)((_txCRC >> 0) & 0xff));
@@ -909,7 +909,7 @@ namespace Seal.Modbus
 		{
 			byte b;
 			b = rxBufferGetData();
-			reg = (ushort)b;
+			reg = b;
 			return true;
 		}
 

@@ -625,7 +625,7 @@ namespace Seal.Modbus
                 if (str.Length > 0 && str.Length < (_bufferSize * 2))
                 {
                     int idx = 1;
-                    _bufferWrite[0] = str.Length + ((int)str[0] << 8);
+                    _bufferWrite[0] = str.Length + (str[0] << 8);
                     for (int i = 1; i < _bufferSize; i++)
                     {
                         if (idx < str.Length)
@@ -683,7 +683,7 @@ namespace Seal.Modbus
                 if (str.Length > 0 && str.Length < (_bufferSize * 2))
                 {
                     int idx = 1;
-                    _bufferWrite[0] = str.Length + ((int)str[0] << 8);
+                    _bufferWrite[0] = str.Length + (str[0] << 8);
                     for (int i = 1; i < _bufferSize; i++)
                     {
                         if (idx < str.Length)
@@ -824,26 +824,26 @@ namespace Seal.Modbus
             if (_bufferRead != null)
             {
                 int offset = 0;
-                return (Int32)(_bufferRead[offset]);
+                return _bufferRead[offset];
             }
             return -1;
         }
         public int GetRegU16(int idx)
         {
             if (_bufferRead != null && idx >= 0 && idx < _bufferSize)
-                return (Int32)(_bufferRead[idx]);
+                return _bufferRead[idx];
 
             return -1;
         }
         public int GetRegU8(int num)
         {
-            int idx = (int)num / 2;
+            int idx = num / 2;
             if (_bufferRead != null && idx >= 0 && idx < _bufferSize)
             {
                 if ((num % 2) == 0)
-                    return (Int32)(_bufferRead[idx] & 0xFF);
+                    return _bufferRead[idx] & 0xFF;
                 else
-                    return (Int32)((_bufferRead[idx] >> 8) & 0xFF);
+                    return (_bufferRead[idx] >> 8) & 0xFF;
             }
 
             return -1;

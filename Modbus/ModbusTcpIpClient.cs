@@ -482,7 +482,7 @@ namespace Seal.Modbus
                     UInt16 len = (UInt16)this.rxBufferGetReg();
                     if (len != rxcount - 6) { return false; }
 
-                    Byte adu = (Byte)this.rxBufferGet();
+                    Byte adu = this.rxBufferGet();
 
                     if (this._requestBusy && (adu != this._requestAdu))
                     {
@@ -493,7 +493,7 @@ namespace Seal.Modbus
                         if (this._isTraceEnabled) LogHelper.Message.AddInfo(string.Format("ADU : {0}", adu.ToString("X2")), false);
                     }
 
-                    this._responseFunction = (Byte)this.rxBufferGet();
+                    this._responseFunction = this.rxBufferGet();
 
                     if ((rxcount == rxsize) && (this._responseFunction == this._requestFun))
                     {

@@ -82,7 +82,7 @@ namespace Seal.Schema
         {
             if (_children != null && idx < _children.Count)
             {
-                SchemaField f = _children[idx] as SchemaField;
+                SchemaField f = _children[idx];
                 if (f != null) return f.Tag;
             }
             return null;
@@ -115,7 +115,7 @@ namespace Seal.Schema
         {
             if (_children != null && idx < _children.Count)
             {
-                SchemaField f = _children[idx] as SchemaField;
+                SchemaField f = _children[idx];
                 if (f != null) return f.GetTagName(subkey);
             }
             return null;
@@ -161,7 +161,7 @@ namespace Seal.Schema
         {
             if (_children != null && idx < _children.Count)
             {
-                SchemaField f = _children[idx] as SchemaField;
+                SchemaField f = _children[idx];
                 if (f != null) return f.GetTagName(subkey, subidx);
             }
             return null;
@@ -171,7 +171,7 @@ namespace Seal.Schema
         {
             if (_children != null && idx < _children.Count)
             {
-                SchemaField f = _children[idx] as SchemaField;
+                SchemaField f = _children[idx];
                 if (f != null) return f.GetTagName(subkey, subidx, subsubkey);
             }
             return null;

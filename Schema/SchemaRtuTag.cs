@@ -437,7 +437,7 @@ namespace Seal.Schema
                     int tmpAddr;
                     if (Int32.TryParse(attr.Value, out tmpAddr) == true)
                     {
-                        modiconEntityNumber = (int)tmpAddr;
+                        modiconEntityNumber = tmpAddr;
                         requestAddress = ModbusHelper.GetRequestAddressFromModiconEntityNumber(default(ModbusEntityTable), modiconEntityNumber);
                     }
                 }
@@ -453,7 +453,7 @@ namespace Seal.Schema
                             int tmpAddr;
                             if (Int32.TryParse(attr.Value, out tmpAddr) == true)
                             {
-                                requestAddress = (int)tmpAddr;
+                                requestAddress = tmpAddr;
                             }
                         }
                         else haserror = true;
@@ -466,7 +466,7 @@ namespace Seal.Schema
                             int tmpAddr;
                             if (Int32.TryParse(attr.Value, out tmpAddr) == true)
                             {
-                                modiconEntityNumber = (int)tmpAddr;
+                                modiconEntityNumber = tmpAddr;
                                 requestAddress = ModbusHelper.GetRequestAddressFromModiconEntityNumber(default(ModbusEntityTable), modiconEntityNumber);
                             }
                         }
@@ -964,7 +964,7 @@ namespace Seal.Schema
                     {
                         if (idx < _request.RequestQuantity / 2)
                         {
-                            _request.SetRegU32(idx, (long)value, false);
+                            _request.SetRegU32(idx, value, false);
                         }
                     }
                     break;
@@ -972,7 +972,7 @@ namespace Seal.Schema
                     {
                         if (idx < _request.RequestQuantity / 2)
                         {
-                            _request.SetRegU32(idx, (long)value, false);
+                            _request.SetRegU32(idx, value, false);
                         }
                     }
                     break;
@@ -980,7 +980,7 @@ namespace Seal.Schema
                     {
                         if (idx < _request.RequestQuantity / 2)
                         {
-                            _request.SetRegU32(idx, (long)value, false);
+                            _request.SetRegU32(idx, value, false);
                         }
                     }
                     break;
@@ -989,7 +989,7 @@ namespace Seal.Schema
                     {
                         if (idx < _request.RequestQuantity / 2)
                         {
-                            _request.SetRegF32(idx, (float)value, false);
+                            _request.SetRegF32(idx, value, false);
                         }
                     }
                     break;
@@ -998,7 +998,7 @@ namespace Seal.Schema
                     {
                         if (idx < _request.RequestQuantity / 4)
                         {
-                            _request.SetRegF64(idx, (double)value, false);
+                            _request.SetRegF64(idx, value, false);
                         }
                     }
                     break;
@@ -1040,7 +1040,7 @@ namespace Seal.Schema
                     {
                         if (idx < _request.RequestQuantity / 2)
                         {
-                            _request.SetRegU32(idx, (long)value, false);
+                            _request.SetRegU32(idx, value, false);
                         }
                     }
                     break;
@@ -1048,7 +1048,7 @@ namespace Seal.Schema
                     {
                         if (idx < _request.RequestQuantity / 2)
                         {
-                            _request.SetRegU32(idx, (long)value, false);
+                            _request.SetRegU32(idx, value, false);
                         }
                     }
                     break;
@@ -1056,7 +1056,7 @@ namespace Seal.Schema
                     {
                         if (idx < _request.RequestQuantity / 2)
                         {
-                            _request.SetRegU32(idx, (long)value, false);
+                            _request.SetRegU32(idx, value, false);
                         }
                     }
                     break;
@@ -1065,7 +1065,7 @@ namespace Seal.Schema
                     {
                         if (idx < _request.RequestQuantity / 2)
                         {
-                            _request.SetRegF32(idx, (float)value, false);
+                            _request.SetRegF32(idx, value, false);
                         }
                     }
                     break;
@@ -1074,7 +1074,7 @@ namespace Seal.Schema
                     {
                         if (idx < _request.RequestQuantity / 4)
                         {
-                            _request.SetRegF64(idx, (double)value, false);
+                            _request.SetRegF64(idx, value, false);
                         }
                     }
                     break;
@@ -1128,7 +1128,7 @@ namespace Seal.Schema
                     {
                         if (idx < _request.RequestQuantity / 2)
                         {
-                            Int64 num = ((Int64)_request.GetRegU32(idx)) * TimeSpan.TicksPerSecond + ((Int64)SchemaHelper.EpochZeroDateTime.Ticks);
+                            Int64 num = _request.GetRegU32(idx) * TimeSpan.TicksPerSecond + SchemaHelper.EpochZeroDateTime.Ticks;
                             DateTime dt = new DateTime(num);
                             return dt.ToString();
                         }
@@ -1146,14 +1146,14 @@ namespace Seal.Schema
                 case RtuTagValueType.RTC:
                     {
                         bool error = false;
-                        int year = (int)_request.GetRegU16(0);
-                        int month = (int)(_request.GetRegU16(1) & 0xFF);
-                        int temp = (int)_request.GetRegU16(2);
-                        int hour = (int)((temp & 0xFF00) >> 8);
-                        int day = (int)(temp & 0xFF);
+                        int year = _request.GetRegU16(0);
+                        int month = _request.GetRegU16(1) & 0xFF;
+                        int temp = _request.GetRegU16(2);
+                        int hour = (temp & 0xFF00) >> 8;
+                        int day = temp & 0xFF;
                         temp = _request.GetRegU16(3);
-                        int second = (int)((temp & 0xFF00) >> 8);
-                        int minute = (int)(temp & 0xFF);
+                        int second = (temp & 0xFF00) >> 8;
+                        int minute = temp & 0xFF;
 
                         if (year < 2000) error = true;
                         if (month < 1 || month > 12) error = true;
@@ -1246,7 +1246,7 @@ namespace Seal.Schema
                         {
                             if (idx < _request.RequestQuantity * 2)
                             {
-                                value = (int)_request.GetRegU8(idx);
+                                value = _request.GetRegU8(idx);
                                 return true;
                             }
                             break;
@@ -1301,7 +1301,7 @@ namespace Seal.Schema
                         {
                             if (idx < _request.RequestQuantity / 2)
                             {
-                                Int64 num = ((Int64)_request.GetRegU32(idx)) * TimeSpan.TicksPerSecond + ((Int64)SchemaHelper.EpochZeroDateTime.Ticks);
+                                Int64 num = _request.GetRegU32(idx) * TimeSpan.TicksPerSecond + SchemaHelper.EpochZeroDateTime.Ticks;
                                 value = new DateTime(num);
                                 return true;
                             }
@@ -1310,14 +1310,14 @@ namespace Seal.Schema
                     case RtuTagValueType.RTC:
                         {
                             bool error = false;
-                            int year = (int)_request.GetRegU16(0);
-                            int month = (int)(_request.GetRegU16(1) & 0xFF);
-                            int temp = (int)_request.GetRegU16(2);
-                            int hour = (int)((temp & 0xFF00) >> 8);
-                            int day = (int)(temp & 0xFF);
+                            int year = _request.GetRegU16(0);
+                            int month = _request.GetRegU16(1) & 0xFF;
+                            int temp = _request.GetRegU16(2);
+                            int hour = (temp & 0xFF00) >> 8;
+                            int day = temp & 0xFF;
                             temp = _request.GetRegU16(3);
-                            int second = (int)((temp & 0xFF00) >> 8);
-                            int minute = (int)(temp & 0xFF);
+                            int second = (temp & 0xFF00) >> 8;
+                            int minute = temp & 0xFF;
 
                             if (year < 2000) error = true;
                             if (month < 1 || month > 12) error = true;
@@ -1347,7 +1347,7 @@ namespace Seal.Schema
             {
                 if (_valueType == RtuTagValueType.IpAddress && idx < _request.RequestQuantity / 2)
                 {
-                    Int64 num = (Int64)_request.GetRegU32(idx);
+                    Int64 num = _request.GetRegU32(idx);
                     if (num != 0)
                     {
                         value = System.Net.IPAddress.Parse(num.ToString()).ToString();

@@ -173,7 +173,7 @@ namespace Seal.Target
                         result = false;
                     }
 
-                    this._tagSimIMSI.SetValue((String)null);
+                    this._tagSimIMSI.SetValue(null);
                     if (!this._connection.QueueWriteRequest(this._tagSimIMSI.GetRequest()))
                     {
                         result = false;

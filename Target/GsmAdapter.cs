@@ -166,7 +166,7 @@ namespace Seal.Target
                     }
                     else
                     {
-                        this._tagApnUsername.SetValue((String)null);
+                        this._tagApnUsername.SetValue(null);
                     }
                     if (!this._connection.QueueWriteRequest(this._tagApnUsername.GetRequest()))
                     {
@@ -182,7 +182,7 @@ namespace Seal.Target
                     }
                     else
                     {
-                        this._tagApnPassword.SetValue((String)null);
+                        this._tagApnPassword.SetValue(null);
                     }
                     if (!this._connection.QueueWriteRequest(this._tagApnPassword.GetRequest()))
                     {

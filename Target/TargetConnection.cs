@@ -713,7 +713,6 @@ namespace Seal.Target
 
 		private void background_ConfigProgressChanged(object sender, ProgressChangedEventArgs e)
 		{
-			String messageState = (String)e.UserState;
 		}
 
 		private void background_ConfigCompleted(object sender, RunWorkerCompletedEventArgs e)

@@ -907,9 +907,7 @@ namespace Seal.Modbus
 
 		public bool ResponseGetByte(ref ushort reg)
 		{
-			byte b;
-			b = rxBufferGetData();
-			reg = b;
+			reg = rxBufferGetData();
 			return true;
 		}
 

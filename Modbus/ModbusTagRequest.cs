@@ -823,8 +823,7 @@ namespace Seal.Modbus
         {
             if (_bufferRead != null)
             {
-                int offset = 0;
-                return _bufferRead[offset];
+                return _bufferRead[0];
             }
             return -1;
         }

@@ -431,9 +431,7 @@ namespace Seal.Modbus
 
         public bool ResponseGetByte(ref UInt16 reg)
         {
-            byte b1 = this.rxBufferGet();
-
-            reg = b1;
+            reg = this.rxBufferGet();
 
             return true;
         }

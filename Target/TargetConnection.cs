@@ -717,15 +717,16 @@ namespace Seal.Target
 
 		private void background_ConfigCompleted(object sender, RunWorkerCompletedEventArgs e)
 		{
+			BackgroundWorker worker = sender as BackgroundWorker;
 			if (e.Error != null)
 			{
 				LogHelper.Message.AddError(e.Error.Message);
 				closeSerialPort();
 			}
 
-			_bw.DoWork -= new DoWorkEventHandler(background_DoConfig);
-			_bw.ProgressChanged -= new ProgressChangedEventHandler(background_ConfigProgressChanged);
-			_bw.RunWorkerCompleted -= new RunWorkerCompletedEventHandler(background_ConfigCompleted);
+			worker.DoWork -= new DoWorkEventHandler(background_DoConfig);
+			worker.ProgressChanged -= new ProgressChangedEventHandler(background_ConfigProgressChanged);
+			worker.RunWorkerCompleted -= new RunWorkerCompletedEventHandler(background_ConfigCompleted);
 
 			closeSerialPort();
 		}
@@ -808,22 +809,24 @@ namespace Seal.Target
 
 		private void background_DefineSetCompleted(object sender, RunWorkerCompletedEventArgs e)
 		{
+			BackgroundWorker worker = sender as BackgroundWorker;
 			if (e.Error != null)
 				LogHelper.Message.AddError(e.Error.Message);
 			else
 				_isOptionUndef = false;
 
-			_bw.DoWork -= new DoWorkEventHandler(background_DoDefineSet);
-			_bw.ProgressChanged -= new ProgressChangedEventHandler(background_DefineProgressChanged);
-			_bw.RunWorkerCompleted -= new RunWorkerCompletedEventHandler(background_DefineSetCompleted);
+			worker.DoWork -= new DoWorkEventHandler(background_DoDefineSet);
+			worker.ProgressChanged -= new ProgressChangedEventHandler(background_DefineProgressChanged);
+			worker.RunWorkerCompleted -= new RunWorkerCompletedEventHandler(background_DefineSetCompleted);
 			closeSerialPort();
 		}
 
 		private void background_DefineResetCompleted(object sender, RunWorkerCompletedEventArgs e)
 		{
-			_bw.DoWork -= new DoWorkEventHandler(background_DoDefineReset);
-			_bw.ProgressChanged -= new ProgressChangedEventHandler(background_DefineProgressChanged);
-			_bw.RunWorkerCompleted -= new RunWorkerCompletedEventHandler(background_DefineResetCompleted);
+			BackgroundWorker worker = sender as BackgroundWorker;
+			worker.DoWork -= new DoWorkEventHandler(background_DoDefineReset);
+			worker.ProgressChanged -= new ProgressChangedEventHandler(background_DefineProgressChanged);
+			worker.RunWorkerCompleted -= new RunWorkerCompletedEventHandler(background_DefineResetCompleted);
 
 			closeSerialPort();
 			if (e.Error != null)
@@ -890,14 +893,16 @@ namespace Seal.Target
 
 		private void background_BatchReadCompleted(object sender, RunWorkerCompletedEventArgs e)
 		{
+			BackgroundWorker worker = sender as BackgroundWorker;
 			if (e.Error != null)
 				LogHelper.Message.AddError(e.Error.Message);
-			OnBatchComplete(EventArgs.Empty);
+			_read_requests.Clear();
+			OnBatchComplete(e);
 			BatchCompleteEvent -= _batchHandler;
 
-			_bw.DoWork -= new DoWorkEventHandler(background_DoBatchRead);
-			_bw.ProgressChanged -= new ProgressChangedEventHandler(background_BatchReadProgressChanged);
-			_bw.RunWorkerCompleted -= new RunWorkerCompletedEventHandler(background_BatchReadCompleted);
+			worker.DoWork -= new DoWorkEventHandler(background_DoBatchRead);
+			worker.ProgressChanged -= new ProgressChangedEventHandler(background_BatchReadProgressChanged);
+			worker.RunWorkerCompleted -= new RunWorkerCompletedEventHandler(background_BatchReadCompleted);
 			closeSerialPort();
 		}
 

@@ -10,7 +10,7 @@ public class TargetDevice {
 	public static int FW_OPTION_BOAT_WR = 2;
 
 	private static char[] _url_illegal_chars = { ' ', '!', '"', '#', '$', '%', '&', '\'', '<', '>' };
-	private static char[] _xml_illegal_chars = { '"', '<', '>' };
+	private static char[] _xml_illegal_chars = { '"', '&', '\'', '<', '>' };
 
 	// ---------------------------------------------------------------------
 

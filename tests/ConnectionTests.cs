@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using Seal.Modbus;
 using Seal.Target;
 using Xunit;
@@ -75,7 +76,12 @@ namespace Seal.Tests
             connection.StartDefineReset();
             Device.WaitUntil(() => connection.IsOptionUndef);
             Assert.Equal(0, Device.Read(5, 1)[0]);
-            connection.Remove();
+
+            Device.Write(0x2328, 0);
+            connection.StartDefineSet();
+            Device.WaitCommand(connection, "CTX.EXE.RESET");
+            connection.Remove();  // while the job waits for the device to restart
+            Device.WaitUntil(() => !connection.IsOptionUndef);
         }
 
         [Fact]
@@ -141,8 +147,15 @@ namespace Seal.Tests
                 Assert.Equal(1, first);
                 Assert.Equal(1, second);
 
-                Assert.Contains("Error None " + CannotOpen, Device.Unplugged(() => connection.StartBatchRead("read", regs, (sender, e) => first++), CannotOpen));
+                Exception error = null;
+                Assert.Contains("Error None " + CannotOpen, Device.Unplugged(() => connection.StartBatchRead("read", regs, (sender, e) => { first++; error = ((AsyncCompletedEventArgs)e).Error; }), CannotOpen));
                 Assert.Equal(2, first);
+                Assert.Equal(CannotOpen, error.Message);
+
+                Device.Write(133, 0x66);  // the failed batch's requests are not read with the next
+                connection.StartBatchRead("read", new List<ModbusTagRequest> { regs[1] }, (sender, e) => second++);
+                Device.WaitUntil(() => second > 1);
+                Assert.Equal(0x77, regs[0].GetRegU16(0));
             }
             finally { Device.Write(133, gid); }
             connection.Remove();

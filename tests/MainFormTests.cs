@@ -23,6 +23,10 @@ namespace Seal.Tests
                 control<TextBox>(form, "apnName").Text = "bad name";
                 control<Button>(form, "write").PerformClick();
                 Assert.Equal("Invalid APN name", control<Label>(form, "status").Text);
+                control<TextBox>(form, "apnName").Text = "iot.myboat";
+                control<TextBox>(form, "apnUserName").Text = "boat&co";
+                control<Button>(form, "write").PerformClick();
+                Assert.Equal("Invalid user name", control<Label>(form, "status").Text);
                 Assert.Equal(name, Device.Read(304, 32));
 
                 control<Button>(form, "disconnect").PerformClick();

@@ -901,7 +901,7 @@ namespace Seal.Modbus
             byte[] buf = BitConverter.GetBytes(bval);
             return BitConverter.ToDouble(buf, 0);
         }
-        public string GetRegLStringASCII()
+        public string GetRegLStringUTF8()
         {
             if (_bufferRead == null) return null;
 
@@ -921,7 +921,7 @@ namespace Seal.Modbus
                             break;
                         str[idx++] = (byte)(_bufferRead[i] & 0xFF);
                     }
-                    return Encoding.ASCII.GetString(str);
+                    return Encoding.UTF8.GetString(str);
                 }
                 else
                     return "<NULL>";
@@ -942,7 +942,7 @@ namespace Seal.Modbus
                             break;
                         str[idx++] = (byte)((_bufferRead[i] >> 8) & 0xFF);
                     }
-                    return Encoding.ASCII.GetString(str);
+                    return Encoding.UTF8.GetString(str);
                 }
                 else
                     return "<NULL>";

@@ -261,6 +261,24 @@ namespace Seal.Schema
                 _functions.Clear();
                 _functions = null;
             }
+            if (_conditions != null)
+            {
+                foreach (var o in _conditions) o.Remove();
+                _conditions.Clear();
+                _conditions = null;
+            }
+            if (_bitfields != null)
+            {
+                foreach (var o in _bitfields) o.Remove();
+                _bitfields.Clear();
+                _bitfields = null;
+            }
+            if (_enumerations != null)
+            {
+                foreach (var o in _enumerations) o.Remove();
+                _enumerations.Clear();
+                _enumerations = null;
+            }
             
             _model = null;
             _group = null;

@@ -20,7 +20,7 @@ namespace Seal.Schema
     public int MACHINE_ID
     {
       get { return ((_hw_code >> 8) & 0xFF); }
-      set { _hw_code = (value & 0xFF) << 8; }
+      set { _hw_code = ((value & 0xFF) << 8) + (_hw_code & 0xFF); }
     }
     public int MACHINE_REVISION
     {
@@ -71,7 +71,7 @@ namespace Seal.Schema
     public int FW_OPTION
     {
       get { return _options > -1 ? _options & 0x00FF : _options; }
-      set { _options = value & 0x00FF; }
+      set { _options = (_options > -1 ? _options & 0xFF00 : 0) + (value & 0x00FF); }
     }
     public int KIT_OPTION
     {

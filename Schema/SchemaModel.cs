@@ -94,11 +94,11 @@ namespace Seal.Schema
             {
               int order = ModbusHelper.GetSortOrder(table, addr);
 
-              if (_requests.ContainsKey(order)) return _requests[order];
+              if (_requests.ContainsKey(order) && _requests[order].OwnAddress(table, addr + qty - 1)) return _requests[order];
 
               foreach (ModbusTagRequest req in _requests.Values)
               {
-                  if (req.OwnAddress(table, addr)) return req;
+                  if (req.OwnAddress(table, addr) && req.OwnAddress(table, addr + qty - 1)) return req;
               }
             }
             return null;
@@ -522,7 +522,12 @@ namespace Seal.Schema
                                 if (cnode.Name == "TYPEDEF")
                                 {
                                     SchemaPointDataType type = new SchemaPointDataType(this, cnode);
-                                    if (type.Name != null)
+                                    if (type.Name != null && _types.ContainsKey(type.Name))
+                                    {
+                                        LogHelper.Message.AddDebug(string.Format("RtuModel: TYPEDEF {0} Duplicate Error", type.Name));
+                                        type.Remove();
+                                    }
+                                    else if (type.Name != null)
                                     {
                                         _types.Add(type.Name, type);
                                     }

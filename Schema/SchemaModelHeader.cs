@@ -283,7 +283,7 @@ namespace Seal.Schema
             sb.Append(" Model");
             _info.AppendModelLabel(sb);
 
-            if (GenerationTimestamp >= 0)
+            if (GenerationTimestamp > 0)
             {
                 sb.Append(" ");
                 sb.Append(SchemaHelper.ConvertEpochToDatetime(GenerationTimestamp).ToString());

@@ -127,7 +127,7 @@ namespace Seal.Schema
 
                 _label = _name;
 
-                if (_dataclass == PointDataClass.UNDEF)
+                if (_dataclass == PointDataClass.UNDEF || _dataclass == PointDataClass.Boolean)
                 {
                     _maxvalue = 1;
                     _minvalue = 0;

@@ -1140,7 +1140,7 @@ namespace Seal.Schema
 
                 case RtuTagValueType.Lstring:
                     {
-                        return _request.GetRegLStringASCII();
+                        return _request.GetRegLStringUTF8();
                     }
 
                 case RtuTagValueType.RTC:
@@ -1366,7 +1366,7 @@ namespace Seal.Schema
             {
                 if (_valueType == RtuTagValueType.Lstring)
                 {
-                    value = _request.GetRegLStringASCII();
+                    value = _request.GetRegLStringUTF8();
                     if (value == "<NULL>") value = null;
                     return true;
                 }

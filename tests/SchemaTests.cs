@@ -41,6 +41,8 @@ namespace Seal.Tests
             Assert.True(model.IsLegal);
             Assert.Contains("Debug None RtuModel: Duplicate Tag T.U16", log);
             Assert.Contains("RtuModel: TYPEDEF NULL Definition Error", log);
+            Assert.Contains("RtuModel: TYPEDEF U16 Duplicate Error", log);
+            Assert.True(model.GetPointDataType("U16").IsUnsigned);  // the first
             Assert.Contains("Error None S32: Code 2 != Key S16", log);
             Assert.Contains("Error None Type Conversion Error U16 --> F64", log);
             Assert.Contains("RtuModel: Duplicate Symbol DEV.MODE.A", log);
@@ -76,6 +78,9 @@ namespace Seal.Tests
             Assert.Equal("UNDEF", header.RevisionLabel);
             Assert.Equal(-1, header.Info.OPTIONS);
             Assert.Equal(-6, header.CompareOptions(new SchemaInfoCode()));
+
+            xdoc.LoadXml("<MODEL MachineId=\"0x0802\" Code=\"360.0\" Revision=\"2.1\" Model=\"1.0\" Target=\"TEST\" Label=\"Test\"/>");
+            Assert.Equal("Test 2.1.0 Model 1.0", new SchemaModelHeader(xdoc.DocumentElement).Description);  // no time
         }
 
         [Fact]
@@ -107,6 +112,11 @@ namespace Seal.Tests
             Assert.Equal(FunctionOutSignatureType.P2, function.OutSignature);
             Assert.Equal(FunctionReturnSignatureType.State, function.ReturnSignature);
             Assert.True(function.IsMultiplexable);
+
+            model.Remove();
+            Assert.Null(cls.Conditions);
+            Assert.Null(cls.Bitfields);
+            Assert.Null(cls.Enumerations);
         }
 
         [Fact]
@@ -143,6 +153,8 @@ namespace Seal.Tests
             Assert.True(model.GetPointDataType("U16").IsConvertibleTo(model.GetPointDataType("U32")));
             Assert.False(model.GetPointDataType("U32").IsConvertibleTo(model.GetPointDataType("U16")));
             Assert.Null(model.GetPointDataType("F64"));
+            SchemaPointDataType flag = model.GetPointDataType("BOOL");
+            Assert.Equal("0 1 0", flag.MinValue + " " + flag.MaxValue + " " + flag.MaxDecimalPlaces);
         }
 
         [Fact]
@@ -157,6 +169,7 @@ namespace Seal.Tests
             Assert.True(model.GetModbusRequest("T.INPUT").IsReadOnly);
             Assert.Equal(70, model.GetTagRequestAddress("T.STRUCT"));
             Assert.Same(model.GetModbusRequest("T.STRUCT.ALL"), model.GetModbusRequest(ModbusEntityTable.HoldingRegister, 72));
+            Assert.Equal(2, model.GetModbusRequest("T.WHOLE").RequestQuantity);  // not the shorter request at its address
             Assert.Equal(-1, model.GetTagRequestAddress("T.NONE"));
         }
 
@@ -197,6 +210,7 @@ namespace Seal.Tests
             Assert.True(model.TryGetTagValueF32("T.F32", out f32) && f32 == 1.5f);
             Assert.True(model.TryGetTagValueIpAddress("T.IP", out text) && text == "192.168.1.21");
             Assert.True(model.TryGetTagValueLString("T.TEXT", out text) && text == "hello");
+            Assert.Equal("h\u00E9llo", roundTrip(model, "T.TEXT", "h\u00E9llo"));
             Assert.Equal("<NULL>", roundTrip(model, "T.TEXT", "<NULL>"));
             Assert.True(model.TryGetTagValueLString("T.TEXT", out text) && text == null);
 
@@ -276,6 +290,10 @@ namespace Seal.Tests
             SchemaInfoCode option0 = new SchemaInfoCode(0x0802, 3600, 201, 30005, 100, 0);
             option0.KIT_OPTION = 3;
             Assert.Equal(0x0300, option0.OPTIONS);
+            option0.FW_OPTION = 1;
+            option0.MACHINE_ID = 0x09;
+            Assert.Equal(0x0301, option0.OPTIONS);  // the kit option kept
+            Assert.Equal(0x0902, option0.HW_CODE);  // the machine revision kept
             Assert.Equal("RTU_0802_3600", info.GetRtuCode());
 
             var sb = new System.Text.StringBuilder();

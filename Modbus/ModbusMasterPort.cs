@@ -356,6 +356,7 @@ namespace Seal.Modbus
 				catch (Exception e)
 				{
 					LogHelper.Message.AddItem(LogLevel.Error, LogFacility.Modbus, e.Message);
+					return false;
 				}
 				if (_isTraceEnabled)
 				{
@@ -961,6 +962,10 @@ namespace Seal.Modbus
 						{
 							return true;
 						}
+						if (!_requestBusy)
+						{
+							return false;					// an exception or a CRC error ends the response
+						}
 					}
 				}
 			}
@@ -1031,6 +1036,7 @@ namespace Seal.Modbus
 					case 0x83:		// 83 hex: read holding registers
 					case 0x84:		// 84 hex: read       input registers
 					case 0x86:		// 86 hex: write single registers
+					case 0x90:		// 90 hex: write multiple registers
 					case 0x94:
 						_responseCnt   = 3;						// adu + function + exception code
 						_responseState = 4;

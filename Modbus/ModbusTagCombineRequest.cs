@@ -219,7 +219,7 @@ namespace Seal.Modbus
 		{
 			if ( (table == RequestEntity)
 			&&   (addr < RequestAddress + RequestQuantity)
-			&&   (addr + qty >= RequestAddress) )
+			&&   (addr + qty > RequestAddress) )
 			{
 				return true;
 			}
@@ -253,7 +253,7 @@ namespace Seal.Modbus
 		public bool OwnModiconEntityNumber(int modiconnum, int qty)
 		{
 			if ( modiconnum                   >= (ModiconEntityNumber + RequestQuantity)
-			||   (modiconnum + qty)			  <   ModiconEntityNumber)
+			||   (modiconnum + qty)			  <=  ModiconEntityNumber)
 			{
 				return false;
 			}

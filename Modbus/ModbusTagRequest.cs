@@ -113,7 +113,7 @@ namespace Seal.Modbus
         }
         public bool OwnAddress(ModbusEntityTable table, int addr, int qty)
         {
-            if ((table != RequestEntity) || (addr >= (RequestAddress + RequestQuantity)) || ((addr + qty) < RequestAddress))		// non ingloba, intercetta, o e' adiacente
+            if ((table != RequestEntity) || (addr >= (RequestAddress + RequestQuantity)) || ((addr + qty) <= RequestAddress))		// non ingloba, intercetta, o e' adiacente
                 return false;
 
             return true;
@@ -139,7 +139,7 @@ namespace Seal.Modbus
         }
         public bool OwnModiconEntityNumber(int modiconnum, int qty)
         {
-            if (modiconnum >= (ModiconEntityNumber + RequestQuantity) || (modiconnum + qty) < ModiconEntityNumber)		// non ingloba, intercetta, o e' adiacente
+            if (modiconnum >= (ModiconEntityNumber + RequestQuantity) || (modiconnum + qty) <= ModiconEntityNumber)		// non ingloba, intercetta, o e' adiacente
                 return false;
 
             return true;

@@ -79,12 +79,21 @@ namespace Seal.Modbus
             bool ret = false;
             IPAddress[] serverIp = System.Net.Dns.GetHostEntry(server).AddressList;
 
+            this.Close();
             foreach (IPAddress ip in serverIp)
             {
                 IPEndPoint endp = new IPEndPoint(ip, port);
                 Socket s = new Socket(endp.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
                 s.ReceiveTimeout = _RESPONSE_TOUT * 100;
-                s.Connect(endp);
+                try
+                {
+                    s.Connect(endp);
+                }
+                catch (SocketException)
+                {
+                    s.Close();
+                    continue;
+                }
 
                 if (s.Connected)
                 {
@@ -101,7 +110,14 @@ namespace Seal.Modbus
 
             if (this._clientSocket != null)
             {
-                this._clientSocket.Shutdown(SocketShutdown.Both);
+                try
+                {
+                    this._clientSocket.Shutdown(SocketShutdown.Both);
+                }
+                catch (SocketException)
+                {
+                    // the peer has dropped the connection already
+                }
                 this._clientSocket.Close();
                 this._clientSocket = null;
             }
@@ -492,6 +508,7 @@ namespace Seal.Modbus
                     }
 
                     this._responseFunction = this.rxBufferGet();
+                    this._requestBusy = false;
 
                     if ((rxcount == rxsize) && (this._responseFunction == this._requestFun))
                     {

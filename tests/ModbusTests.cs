@@ -1,6 +1,8 @@
+using System.Diagnostics;
 using System.IO.Ports;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading.Tasks;
 using Seal.Modbus;
 using Xunit;
 
@@ -40,6 +42,10 @@ namespace Seal.Tests
                 Assert.False(port.RequestReadFileRecord(1, 9, 0, 2));
                 Assert.False(port.RequestReadHoldingRegisters(1, 65535, 2));
                 Assert.True(port.RequestReadHoldingRegisters(1, 0, 1));
+                int[] values = { 1, 2 };
+                Stopwatch watch = Stopwatch.StartNew();
+                Assert.False(port.RequestWriteMultipleRegisters(1, 65535, 2, ref values));
+                Assert.True(watch.ElapsedMilliseconds < 500);  // on the reply, not after the read timeout
 
                 int before = Device.Read(1003, 1)[0];
                 Assert.False(port.RequestWriteSingleRegister(2, 1003, before + 1));  // no slave 2 answers
@@ -57,6 +63,7 @@ namespace Seal.Tests
             {
                 int[] values = { 0x4321, 0xDCBA };
                 Assert.True(client.RequestWriteMultipleRegisters(1, 42001, 2, ref values));
+                Assert.False(client.IsBusy());
                 Assert.True(client.RequestWriteSingleRegister(1, 42003, 99));
                 Assert.True(client.RequestReadHoldingRegisters(1, 42001, 3));
                 Assert.Equal(new[] { 0x4321, 0xDCBA, 99 }, client.ResponseGetRegisters());
@@ -81,16 +88,30 @@ namespace Seal.Tests
         {
             TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
             ModbusTcpIpClient client = new ModbusTcpIpClient();
-            Assert.True(client.Open("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port));
+            Assert.True(client.Open("127.0.0.1", port));
+            Socket dropped = listener.AcceptSocket();
+            Assert.False(client.RequestReadHoldingRegisters(1, 40001, 1));  // no answer in time
+            Task.Delay(500).ContinueWith(t => dropped.Close());  // its requests unread: a reset
+            Assert.False(client.RequestReadHoldingRegisters(1, 40001, 1));  // dropped while waiting
+            client.Close();
+            Assert.False(client.IsOpen());
+
+            Assert.True(client.Open("127.0.0.1", port));
+            Socket first = listener.AcceptSocket();
+            Assert.True(client.Open("127.0.0.1", port));  // again: the first connection is closed
             Socket peer = listener.AcceptSocket();
+            first.ReceiveTimeout = 1000;
+            Assert.Equal(0, first.Receive(new byte[1]));
+            first.Close();
             try
             {
-                Assert.False(client.RequestReadHoldingRegisters(1, 40001, 1));  // no answer in time
                 peer.Shutdown(SocketShutdown.Send);
                 Assert.False(client.RequestReadHoldingRegisters(1, 40001, 1));  // closed before answering
             }
             finally { client.Close(); peer.Close(); listener.Stop(); }
+            Assert.False(client.Open("127.0.0.1", port));  // refused
         }
     }
 }

@@ -267,6 +267,12 @@ namespace Seal.Tests
             Assert.Equal(2, blocks[100]);   // read-only 100..101
             Assert.Equal(100, blocks[1000]);
             Assert.Equal(100, blocks[1100]);  // past MAX_WRITE_QTY together
+
+            ModbusTagCombineRequest block = (ModbusTagCombineRequest)queue.First(r => r.RequestAddress == 10);
+            Assert.False(block.OwnAddress(ModbusEntityTable.HoldingRegister, 8, 2));  // ends where the block starts
+            Assert.True(block.OwnAddress(ModbusEntityTable.HoldingRegister, 8, 3));
+            Assert.False(block.OwnModiconEntityNumber(40009, 2));
+            Assert.False(model.GetModbusRequest("T.U16").OwnAddress(ModbusEntityTable.HoldingRegister, 11, 1));
         }
 
         [Fact]
